@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Microsoft.CSharp;
 using System.CodeDom.Compiler;
@@ -27,7 +28,7 @@ namespace Subassembly
             string templateFile = Path.Combine(applicationExecutablePath, @"ProxyDllTemplate.tpl");
 
             bool toCompile = false;
-            if (!File.Exists(proxyDllFile))
+            if (!File.Exists(proxyDllFile) && File.Exists(templateFile))
                 toCompile = true;
             else if (File.Exists(templateFile))
             {
@@ -44,8 +45,7 @@ namespace Subassembly
 
             if (toCompile)
             {
-                // Reached only when the template exists: a missing library with no template falls
-                // through to a read that throws inside the static constructor.
+                // Reached only when the template exists.
                 string sourceCodes = File.ReadAllText(templateFile);
                 sourceCodes = sourceCodes.Replace("%SubassemblyClassName_Proxy%", "Swale");
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "d86fdae9b2ee4b938c938d948d855e39");
@@ -103,7 +103,7 @@ namespace Subassembly
                 CompilerResults cr = provider.CompileAssemblyFromSource(cp, new string[] { sourceCodes });
                 if (cr.Errors.HasErrors)
                 {
-                    throw new ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, cr.Errors.Cast<CompilerError>()));
                 }
             }
         }
