@@ -40,8 +40,8 @@ namespace Subassembly
                 if (dllFileTime < tempFileTime)
                     toCompile = true;
             }
-            else
-                return; // Abort, template file not found
+            else if (!File.Exists(proxyDllFile))
+                return; // Abort, neither library nor template found
 
             if (toCompile)
             {
@@ -63,7 +63,7 @@ namespace Subassembly
                 CompileCodes(sourceCodes, assemblies, proxyDllFile);
             }
 
-            // Runs after a rebuild and also when the existing library is already current.
+            // Runs after a rebuild and also when the existing library is kept: current, or with no template.
             InitializeMethods(proxyDllFile);
         }
 

@@ -73,7 +73,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ANewerTemplateRebuildsTheProxyAndAnOlderOneDoesNot()
+        public void ANewerTemplateRebuildsTheProxyAndAnOlderOrMissingOneDoesNot()
         {
             File.WriteAllText(_template, _text);
             Run();
@@ -84,6 +84,8 @@ namespace Tests
             Assert.StartsWith("Draw" + Names, Run().Item2);
             File.SetLastWriteTime(_template, built.AddHours(1));
             Assert.StartsWith("Redraw" + Names, Run().Item2);
+            File.Delete(_template);
+            Assert.StartsWith("Redraw" + Names, Run().Item2);
         }
 
         [Fact]
@@ -92,13 +94,9 @@ namespace Tests
             // Neither library nor template.
             AssertFailsAtFirstCall(Run());
 
-            // A library from before and no template.
+            // A newer template that does not compile.
             File.WriteAllText(_template, _text);
             Run();
-            File.Delete(_template);
-            AssertFailsAtFirstCall(Run());
-
-            // A newer template that does not compile.
             File.WriteAllText(_template, _text.Replace("Draw()", "Draw("));
             File.SetLastWriteTime(_template, File.GetLastWriteTime(_library).AddHours(1));
             Tuple<int, string, string> run = Run();
