@@ -33,11 +33,11 @@ namespace Subassembly
             else if (File.Exists(templateFile))
             {
                 DateTime dllFileTime = File.GetLastWriteTime(proxyDllFile);
-                DateTime tempFileTime = File.GetLastWriteTime(templateFile);
+                DateTime templateFileTime = File.GetLastWriteTime(templateFile);
 
                 // A template newer than the library forces a rebuild, so editing the template
                 // refreshes every component's proxy on its next load.
-                if (dllFileTime < tempFileTime)
+                if (dllFileTime < templateFileTime)
                     toCompile = true;
             }
             else if (!File.Exists(proxyDllFile))
