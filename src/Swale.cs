@@ -53,8 +53,8 @@ namespace Subassembly
 
                 string dllWinforms = @"System.Windows.Forms.dll";
                 string dllMsCSharp = @"Microsoft.CSharp.dll";
-                string dllMsCore = @"System.dll";
-                string[] assemblies = new string[] { dllWinforms, dllMsCSharp, dllMsCore };
+                string dllSystem = @"System.dll";
+                string[] assemblies = new string[] { dllWinforms, dllMsCSharp, dllSystem };
 
                 // The old library is removed before compiling, so a failed compile leaves no
                 // library and the next load retries from the template.
